@@ -50,10 +50,8 @@ con_ventana() {
 
 armar fino
 armar lleno -p:Paquete="$raiz/stubs/paquete"
-mkdir "$tmp/junto" "$tmp/solo" "$tmp/fino_solo"
+mkdir "$tmp/junto"
 cp "$tmp/fino/MotorNandutiHax.exe" "$raiz/stubs/paquete/MotorNandutiHax.bat" "$tmp/junto/"
-cp "$tmp/lleno/MotorNandutiHax.exe" "$tmp/solo/"
-cp "$tmp/fino/MotorNandutiHax.exe" "$tmp/fino_solo/"
 
 correr "$tmp/junto" uno 'di"jo'
 [ $codigo = 0 ] && esperar "MotorNandutiHax.bat en $tmp/junto con: uno dijo"
@@ -62,19 +60,19 @@ anotar "1: lanza el bat de al lado, en su carpeta, con los argumentos sin comill
 datos=$XDG_DATA_HOME/MotorNandutiHax
 prog=$datos/programa-$(cat "$raiz/stubs/paquete/version.txt")
 mkdir -p "$datos/programa-viejo"
-correr "$tmp/solo" uno dos
+correr "$tmp/lleno" uno dos
 [ $codigo = 0 ] && esperar "MotorNandutiHax.bat en $prog con: uno dos" \
     && diff -r "$raiz/stubs/paquete" "$prog" && [ ! -e "$datos/programa-viejo" ]
 anotar "2: desempaqueta en programa-<versión>, borra las viejas y lanza desde ahí"
 
 echo 9.9 >"$prog/version.txt"
 echo corto >"$prog/datos/leeme.txt"
-correr "$tmp/solo"
+correr "$tmp/lleno"
 [ $codigo = 0 ] && esperar "MotorNandutiHax.bat en $prog con: " && [ "$(cat "$prog/version.txt")" = 9.9 ] \
     && cmp "$raiz/stubs/paquete/datos/leeme.txt" "$prog/datos/leeme.txt"
 anotar "2: deja el archivo del mismo tamaño y reescribe el de otro tamaño"
 
-con_ventana "$raiz/stubs:$PATH" "$tmp/fino_solo"
+con_ventana "$raiz/stubs:$PATH" "$tmp/fino"
 [ -n "$ventana" ] && [ $codigo = 1 ] && sleep 1 && ! grep -q MotorNandutiHax.bat "$tmp/salida"
 anotar "3: sin bat ni paquete avisa, no lanza nada y sale con 1"
 
